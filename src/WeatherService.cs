@@ -797,6 +797,10 @@ namespace BRARIBEX.WeatherService
             {
                 if (m_bNeedToSaveCityWeather)
                 {
+                    if (m_bNeedToSaveUserCityList)
+                    {
+                        SaveUserCityList();
+                    }
                     SaveCityWeather();
                 }
             }
@@ -823,9 +827,9 @@ namespace BRARIBEX.WeatherService
                     if (null != m_UpdateTimeoutTimer)
                     {
                         // The timer is disposed on its first tick, so it reports at most one
-                        // timeout per round.
-                        m_UpdateTimeoutTimer.Dispose(m_TimerWaiter);
-                        m_TimerWaiter.WaitOne();
+                        // timeout per round. No wait here: this callback is the one a wait would
+                        // wait for.
+                        m_UpdateTimeoutTimer.Dispose();
                         m_UpdateTimeoutTimer = null;
                     }
 

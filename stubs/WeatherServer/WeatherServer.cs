@@ -45,11 +45,7 @@ namespace Stubs
         /// </summary>
         public WeatherServer()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port + "/";
+            BaseUrl = "http://127.0.0.1:" + FreePort() + "/";
             m_Listener.Prefixes.Add(BaseUrl);
             m_Listener.Start();
             Task.Run(Serve);
@@ -63,6 +59,18 @@ namespace Stubs
         public void Dispose()
         {
             m_Listener.Close();
+        }
+
+        /// <summary>
+        /// A port of 127.0.0.1 that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static int ToFahrenheit(int celsius)
