@@ -3,6 +3,7 @@ namespace BRARIBEX.WeatherService.Tests
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Stubs;
     using Xunit;
@@ -184,24 +185,24 @@ namespace BRARIBEX.WeatherService.Tests
                 LocationService.LocationService.DevicePosition = (48.86, 2.35);
                 TestService service = TestService.Start(server: server.BaseUrl);
                 service.UpdateAPI("", server.BaseUrl + "forecast-data_v3.asp", silent.BaseUrl + "city-find.asp", server.BaseUrl + "weather-data.asp");
-                TaskCompletionSource<bool> citiesDone = new TaskCompletionSource<bool>(), finished = new TaskCompletionSource<bool>();
-                service.OnAllCityWeatherUpdateFinished += result => finished.SetResult(true);
+                ManualResetEventSlim citiesDone = new ManualResetEventSlim(), finished = new ManualResetEventSlim();
+                service.OnAllCityWeatherUpdateFinished += result => finished.Set();
                 int updated = 0;
                 service.OnCityWeatherUpdated += cityWeather =>
                 {
                     if (++updated == 6)
                     {
-                        citiesDone.SetResult(true);
+                        citiesDone.Set();
                     }
                 };
                 Task.Run(() => service.OnlineUpdate(true));
-                Assert.True(citiesDone.Task.Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(citiesDone.Wait(TimeSpan.FromSeconds(30)));
 
                 service.CheckIfNeedToSaveData();
 
                 Assert.NotNull(TestService.Start().GetCityWeather("ASI|JP|JA041|TOKYO").RawForecasts);
                 silent.Dispose();
-                Assert.True(finished.Task.Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(finished.Wait(TimeSpan.FromSeconds(30)));
             }
         }
 
