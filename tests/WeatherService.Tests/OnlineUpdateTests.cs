@@ -70,9 +70,7 @@ namespace BRARIBEX.WeatherService.Tests
         {
             using (WeatherServer server = new WeatherServer())
             {
-                LocationService.LocationService.DevicePosition = (25.03, 121.56);
-                TestService service = TestService.Start(server: server.BaseUrl);
-                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+                TestService service = TestService.Updated(server.BaseUrl, 25.03, 121.56);
 
                 TestService fresh = TestService.Start();
                 foreach (CityWeather saved in service.GetCityWeatherList())
@@ -93,9 +91,7 @@ namespace BRARIBEX.WeatherService.Tests
         {
             using (WeatherServer server = new WeatherServer())
             {
-                LocationService.LocationService.DevicePosition = (48.86, 2.35);
-                TestService service = TestService.Start(server: server.BaseUrl);
-                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+                TestService service = TestService.Updated(server.BaseUrl, 48.86, 2.35);
                 CityWeather tokyo = service.GetCityWeather("ASI|JP|JA041|TOKYO");
                 DateTime real = tokyo.RealLastUpdateTime, last = tokyo.LastUpdateTime;
 
@@ -111,8 +107,7 @@ namespace BRARIBEX.WeatherService.Tests
         {
             using (WeatherServer server = new WeatherServer())
             {
-                LocationService.LocationService.DevicePosition = (25.03, 121.56);
-                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, TestService.Start(server: server.BaseUrl).Round());
+                TestService.Updated(server.BaseUrl, 25.03, 121.56);
                 LocationService.LocationService.DevicePosition = null;
                 TestService service = TestService.Start();
                 string closed = "http://127.0.0.1:" + WeatherServer.FreePort() + "/city-find.asp";
@@ -145,9 +140,7 @@ namespace BRARIBEX.WeatherService.Tests
                 "<weather><forecast><day number=\"1\"><name>Mon</name><condition icon=\"1\"/><high c=\"1\" f=\"34\"/><low c=\"0\" f=\"32\"/></day></forecast></weather>"))
             {
                 TestService.Clean();
-                LocationService.LocationService.DevicePosition = (48.86, 2.35);
-                service = TestService.Start(server: server.BaseUrl);
-                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+                service = TestService.Updated(server.BaseUrl, 48.86, 2.35);
                 CityWeather tokyo = service.GetCityWeather("ASI|JP|JA041|TOKYO"), paris = service.GetCityWeather("EUR|FR|FR012|PARIS");
                 DailyWeatherInfo[] tokyoDays = tokyo.RawForecasts, parisDays = paris.RawForecasts;
                 tokyo.RealLastUpdateTime = paris.RealLastUpdateTime = DateTime.Now.AddHours(-1);

@@ -44,6 +44,18 @@ namespace BRARIBEX.WeatherService.Tests
         }
 
         /// <summary>
+        /// Puts the device at a position and starts a service whose first round with the server
+        /// succeeds.
+        /// </summary>
+        public static TestService Updated(string server, double latitude, double longitude)
+        {
+            LocationService.LocationService.DevicePosition = (latitude, longitude);
+            TestService service = Start(server: server);
+            Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+            return service;
+        }
+
+        /// <summary>
         /// Runs OnlineUpdate and gives the result of the round.
         /// </summary>
         public AllCityUpdateResult Round(bool allowUseLocation = true)

@@ -138,13 +138,10 @@ namespace BRARIBEX.WeatherService.Tests
                 Func<uint, uint, TestService> round = (isMyLocation, conditionSP) =>
                 {
                     TestService.Clean();
-                    LocationService.LocationService.DevicePosition = (35.69, 139.69);
                     TestService.SetRegistry("IsMyLocation", isMyLocation);
                     TestService.SetRegistry("CityCode", PARIS);
                     TestService.SetRegistry("ConditionSP", conditionSP);
-                    TestService service = TestService.Start(server: server.BaseUrl);
-                    Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
-                    return service;
+                    return TestService.Updated(server.BaseUrl, 35.69, 139.69);
                 };
                 Func<TestService, WeatherCondition[]> todays = service => new[] { service.GetCityWeather(0), service.GetCityWeather(PARIS) }.Select(c => c.Forecasts[0].Condition).ToArray();
 
@@ -160,9 +157,7 @@ namespace BRARIBEX.WeatherService.Tests
             using (WeatherServer server = new WeatherServer())
             {
                 TestService.SetRegistry("UseTWJPAdminArea", 1u);
-                LocationService.LocationService.DevicePosition = (25.03, 121.56);
-                TestService service = TestService.Start(server: server.BaseUrl);
-                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+                TestService service = TestService.Updated(server.BaseUrl, 25.03, 121.56);
                 Assert.Equal("Taipei City", service.GetCityInfo(0).CityName);
 
                 LocationService.LocationService.DevicePosition = (48.86, 2.35);
