@@ -789,7 +789,8 @@ namespace BRARIBEX.WeatherService
         }
 
         /// <summary>
-        /// Writes weather only if an update changed it since the last save.
+        /// Writes weather only if an update changed it since the last save, with a pending city
+        /// list.
         /// </summary>
         public void CheckIfNeedToSaveData()
         {
