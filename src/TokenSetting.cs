@@ -29,8 +29,8 @@ namespace BRARIBEX.WeatherService
         public int? TemperatureHigh { get; set; }
 
         /// <summary>
-        /// DateTime.MinValue until the registry gives a time.
+        /// DateTime.MinValue, the default, until the registry gives a time.
         /// </summary>
-        public DateTime LastUpdateTime { get; set; } = DateTime.MinValue;
+        public DateTime LastUpdateTime { get; set; }
     }
 }

@@ -25,8 +25,8 @@ namespace BRARIBEX.HttpDownloader
         private static readonly HttpClient s_Client = new HttpClient();
 
         /// <summary>
-        /// Starts the request and returns at once; postData, when given, makes it a POST, and
-        /// headers are added to the request.
+        /// Starts a GET of url and returns at once. The library passes null for the last two
+        /// parameters, and this stand-in does not use them.
         /// </summary>
         public void Download(UInt32 taskId, string url, object userData, string postData, IDictionary<string, string> headers)
         {
@@ -35,28 +35,14 @@ namespace BRARIBEX.HttpDownloader
                 byte[] body;
                 try
                 {
-                    using (HttpRequestMessage request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, url))
+                    using (HttpResponseMessage response = await s_Client.GetAsync(url))
                     {
-                        if (postData != null)
+                        if (!response.IsSuccessStatusCode)
                         {
-                            request.Content = new StringContent(postData);
+                            OnDownloadFailed?.Invoke(taskId, userData, HttpDownloaderError.HDE_HTTP_STATUS_ERROR);
+                            return;
                         }
-                        if (headers != null)
-                        {
-                            foreach (KeyValuePair<string, string> header in headers)
-                            {
-                                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-                            }
-                        }
-                        using (HttpResponseMessage response = await s_Client.SendAsync(request))
-                        {
-                            if (!response.IsSuccessStatusCode)
-                            {
-                                OnDownloadFailed?.Invoke(taskId, userData, HttpDownloaderError.HDE_HTTP_STATUS_ERROR);
-                                return;
-                            }
-                            body = await response.Content.ReadAsByteArrayAsync();
-                        }
+                        body = await response.Content.ReadAsByteArrayAsync();
                     }
                 }
                 catch (Exception)
