@@ -74,9 +74,9 @@ namespace BRARIBEX.WeatherService
                     return RawForecasts;
                 }
 
-                // This assumes RawForecasts holds MAX_FORECAST_COUNT entries; e.g. data from 2
-                // days ago gives offset 2 and entries 2..4, three days starting at today.
-                for (int index = 0; index < MAX_FORECAST_COUNT - offset; index++)
+                // The copy stops at the end of the stored array, which may hold fewer than
+                // MAX_FORECAST_COUNT entries; e.g. five entries from 2 days ago give entries 2..4.
+                for (int index = 0; index < MAX_FORECAST_COUNT - offset && offset + index < RawForecasts.Length; index++)
                 {
                     dailyWeatherInfos.Add(RawForecasts[offset + index]);
                 }
@@ -241,7 +241,7 @@ namespace BRARIBEX.WeatherService
                     {
                         for (int index = 0; index < this.RawForecasts.Length; index++)
                         {
-                            if (!this.RawForecasts[index].InfoEquals(cityWeather.RawForecasts[index]))
+                            if (this.RawForecasts[index] == null || !this.RawForecasts[index].InfoEquals(cityWeather.RawForecasts[index]))
                             {
                                 this.IsForecastUpdated = true;
                                 break;

@@ -78,6 +78,23 @@ namespace BRARIBEX.WeatherService.Tests
         }
 
         [Fact]
+        public void ARoundAfterTheShiftEndsByItselfAndTheShiftedCityReadsBackADayLater()
+        {
+            using (WeatherServer server = new WeatherServer())
+            {
+                DateTime tileTime = ThisMinute();
+                DailyWeatherInfo[] saved = SaveParis(tileTime.AddDays(-1));
+                Tile(tileTime, 0, "3", "-2", "4");
+                TestService service = TestService.Start(tokenCityCode: PARIS, server: server.BaseUrl);
+                Assert.Equal(AllCityUpdateResult.ACUR_ERROR, service.Round());
+
+                CityWeather paris = TestService.Start().GetCityWeather(PARIS);
+                paris.LastUpdateTime = paris.LastUpdateTime.AddDays(-1);
+                Assert.Equal(new[] { saved[2].HighC, saved[3].HighC, saved[4].HighC }, paris.Forecasts.Select(day => day.HighC));
+            }
+        }
+
+        [Fact]
         public void AnAppNewerThanTheTileWritesItsTodayBack()
         {
             DateTime appTime = ThisMinute();
