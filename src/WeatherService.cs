@@ -670,7 +670,6 @@ namespace BRARIBEX.WeatherService
         private int m_nUpdateFailCount = 0;
         private uint m_nUpdateTaskId = 0;
         private Timer m_UpdateTimeoutTimer = null;
-        private AutoResetEvent m_TimerWaiter = new AutoResetEvent(false);
         private bool m_bConnectionError = false;
 
         private bool m_bAllowUseLocation = false;
@@ -724,11 +723,12 @@ namespace BRARIBEX.WeatherService
                                 }
                             }
                             m_bIsUpdating = true;
-                            // The total is one more than the list size because the my-location
-                            // entry issues two tasks per round, one for its weather and one for
-                            // its name (see DownloadCityWeather), while every other city issues
-                            // one. With one my-location city and three others, the total is 5.
-                            m_nUpdateTotalCount = m_CityWeatherList.Count + 1; // one citu weather is downloaded two times, cityname and weather info
+                            // The total is the list size plus one for each my-location entry,
+                            // because that entry issues two tasks per round, one for its weather
+                            // and one for its name (see DownloadCityWeather), while every other
+                            // city issues one. With one my-location city and three others, the
+                            // total is 5; with no my-location city it is the list size.
+                            m_nUpdateTotalCount = m_CityWeatherList.Count + m_CityWeatherList.Count(c => CityType.MyLocation == c.City.Type); // one citu weather is downloaded two times, cityname and weather info
                             m_nUpdateSuccessCount = 0;
                             m_nUpdateFailCount = 0;
                             // Due time and period are both UPDATE_TIMEOUT. The timer is disposed
@@ -736,6 +736,11 @@ namespace BRARIBEX.WeatherService
                             // one timeout per round.
                             m_UpdateTimeoutTimer = new Timer(OnDownloadTimeout, null, UPDATE_TIMEOUT, UPDATE_TIMEOUT);
                             m_bConnectionError = false;
+                            // An empty list issues no task, so its round ends here.
+                            if (0 == m_nUpdateTotalCount)
+                            {
+                                CheckDownloaderActed();
+                            }
                         }
                         else
                         {
@@ -1037,11 +1042,11 @@ namespace BRARIBEX.WeatherService
                 m_nUpdateFailCount = 0;
                 m_dicUpdateTask.Clear();
                 // The timeout timer is disposed here so that it cannot report a timeout for a
-                // round that has already ended.
+                // round that has already ended. No wait here: a tick already waiting for this lock
+                // would never end; it finds the round over and reports nothing.
                 if (null != m_UpdateTimeoutTimer)
                 {
-                    m_UpdateTimeoutTimer.Dispose(m_TimerWaiter);
-                    m_TimerWaiter.WaitOne();
+                    m_UpdateTimeoutTimer.Dispose();
                     m_UpdateTimeoutTimer = null;
                 }
                 m_bConnectionError = false;

@@ -170,6 +170,42 @@ namespace BRARIBEX.WeatherService.Tests
         }
 
         [Fact]
+        public void ARoundWhoseLastDownloadEndsAsTheTimeoutFiresSucceeds()
+        {
+            using (WeatherServer server = new WeatherServer())
+            {
+                LocationService.LocationService.DevicePosition = (48.86, 2.35);
+                TestService service = TestService.Start(server: server.BaseUrl);
+                DateTime timedOut = DateTime.Now.AddSeconds(62);
+                int updated = 0;
+                service.OnCityWeatherUpdated += cityWeather =>
+                {
+                    if (++updated == service.GetCityCount())
+                    {
+                        // The last download holds the service lock until the timeout has fired.
+                        Thread.Sleep(timedOut - DateTime.Now);
+                    }
+                };
+
+                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+            }
+        }
+
+        [Fact]
+        public void ARoundWithoutMyLocationOrWithoutCitiesSucceeds()
+        {
+            using (WeatherServer server = new WeatherServer())
+            {
+                TestService service = TestService.Start(server: server.BaseUrl);
+                service.DeleteCity(0);
+                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+
+                service.DeleteCityList(Enumerable.Range(0, service.GetCityCount()).ToArray());
+                Assert.Equal(AllCityUpdateResult.ACUR_SUCCESS, service.Round());
+            }
+        }
+
+        [Fact]
         public void CheckIfNeedToSaveDataWritesThePendingWeather()
         {
             using (WeatherServer server = new WeatherServer())
