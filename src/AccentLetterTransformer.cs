@@ -36,7 +36,7 @@ namespace BRARIBEX.WeatherService
         }
 
         #region Accent Letter Dictionary
-        private static void InitAccentLetterDir()
+        private static void InitAccentLetterDic()
         {
             // Length of a two-dimensional array counts every element, so halving it gives the row
             // count. For example, 10 rows of 2 columns gives Length 20 and i from 0 to 9.
@@ -49,7 +49,7 @@ namespace BRARIBEX.WeatherService
             }
         }
         /// <summary>
-        /// The table must be assigned before InitAccentLetterDir runs, because that method reads
+        /// The table must be assigned before InitAccentLetterDic runs, because that method reads
         /// it.
         /// </summary>
         static AccentLetterTransformer()
@@ -252,7 +252,7 @@ namespace BRARIBEX.WeatherService
                 { '\u038f', '\u03c9' }, 
             };
             // Builds the lookup after the table exists. Transform depends on this having run.
-            InitAccentLetterDir();
+            InitAccentLetterDic();
         }
         #endregion 
     }

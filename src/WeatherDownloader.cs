@@ -72,7 +72,7 @@ namespace BRARIBEX.WeatherService
         private string m_URLGetWeatherByGeoLocation = "http://weather-geo.example/widget/app/lat-lon-search.asp";
         private string m_URLGetWeatherByCityCode = "http://weather-forecast.example/widget/app/forecast-data_v3.asp";
         private string m_URLFindCityName = "http://weather-city.example/widget/app2/city-find.asp";
-        private string m_URLGetWTBByByGeoLocation = "http://weather-city.example/widget/app2/weather-data.asp";
+        private string m_URLGetWTBByGeoLocation = "http://weather-city.example/widget/app2/weather-data.asp";
 
         /// <summary>
         /// Both HTTP events are wired once here. Every download through m_HttpDownloader comes back
@@ -109,7 +109,7 @@ namespace BRARIBEX.WeatherService
                 // Rounded to 3 decimals and formatted with en-US so the decimal separator is
                 // always a dot whatever the phone's culture, e.g. 47.60621 becomes "47.606".
                 weatherURL = string.Format("{0}?latitude={1}&longitude={2}",
-                                                m_URLGetWTBByByGeoLocation,
+                                                m_URLGetWTBByGeoLocation,
                                                 Math.Round(cityWeather.City.Latitude, 3).ToString("0.000", new CultureInfo("en-US")),
                                                 Math.Round(cityWeather.City.Longitude, 3).ToString("0.000", new CultureInfo("en-US")));
             }
@@ -248,7 +248,7 @@ namespace BRARIBEX.WeatherService
             m_URLGetWeatherByGeoLocation = getWeatherByGeoLocation;
             m_URLGetWeatherByCityCode = getWeatherByCityCode;
             m_URLFindCityName = findCityName;
-            m_URLGetWTBByByGeoLocation = getWTBByGeoLocation;
+            m_URLGetWTBByGeoLocation = getWTBByGeoLocation;
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace BRARIBEX.WeatherService
         /// Rounded to the nearest degree, e.g. 21 C gives 69.8, which rounds to 70 F. Converting F
         /// to C and back can shift by a degree.
         /// </summary>
-        private int CelsisuToFahrenheit(int c)
+        private int CelsiusToFahrenheit(int c)
         {
             return (int)Math.Round(c * 9.0 / 5.0 + 32.0);
         }
@@ -767,8 +767,8 @@ namespace BRARIBEX.WeatherService
                     }
                     cityWeather.RawForecasts[index].LowC = Convert.ToInt32(xweather.Value);
 
-                    cityWeather.RawForecasts[index].HighF = CelsisuToFahrenheit(cityWeather.RawForecasts[index].HighC);
-                    cityWeather.RawForecasts[index].LowF = CelsisuToFahrenheit(cityWeather.RawForecasts[index].LowC);
+                    cityWeather.RawForecasts[index].HighF = CelsiusToFahrenheit(cityWeather.RawForecasts[index].HighC);
+                    cityWeather.RawForecasts[index].LowF = CelsiusToFahrenheit(cityWeather.RawForecasts[index].LowC);
                 }
                 else
                 {
@@ -878,7 +878,7 @@ namespace BRARIBEX.WeatherService
                     return false;
                 }
                 cityWeather.RawForecasts[0].CurrentC = Convert.ToInt32(xelem.Value);
-                cityWeather.RawForecasts[0].CurrentF = CelsisuToFahrenheit(cityWeather.RawForecasts[0].CurrentC);
+                cityWeather.RawForecasts[0].CurrentF = CelsiusToFahrenheit(cityWeather.RawForecasts[0].CurrentC);
             }
             else
             {
@@ -991,7 +991,7 @@ namespace BRARIBEX.WeatherService
             {
                 DailyWeatherInfo info = cityWeather.RawForecasts[i];
 
-                // correct Celsisu
+                // correct Celsius
                 if (info.CurrentC < info.LowC)
                 {
                     info.LowC = info.CurrentC;

@@ -391,7 +391,7 @@ namespace BRARIBEX.WeatherService
                     // Returns the shared index bucket itself, not a copy. A caller that changes
                     // the returned list changes the index.
                     m_LastSearchResult = full_list;
-                    m_LastSerachKeyword = szNorFilter;
+                    m_LastSearchKeyword = szNorFilter;
                     return full_list;
                 }
 
@@ -399,9 +399,9 @@ namespace BRARIBEX.WeatherService
                 // When the new keyword extends the previous one, the previous result is a superset
                 // of the new matches, so only it is scanned. "pa" followed by "par" filters the
                 // "pa" result rather than the whole first-letter bucket.
-                if (m_LastSerachKeyword != null &&
-                    m_LastSerachKeyword.Length <= szNorFilter.Length &&
-                    string.Compare(m_LastSerachKeyword, 0, szNorFilter, 0, m_LastSerachKeyword.Length) == 0)
+                if (m_LastSearchKeyword != null &&
+                    m_LastSearchKeyword.Length <= szNorFilter.Length &&
+                    string.Compare(m_LastSearchKeyword, 0, szNorFilter, 0, m_LastSearchKeyword.Length) == 0)
                 {
                     search_list = m_LastSearchResult;
                 }
@@ -447,7 +447,7 @@ namespace BRARIBEX.WeatherService
                     // keyword still narrows from the last non-empty result, which is a superset of
                     // the new matches.
                     m_LastSearchResult = CityResult;
-                    m_LastSerachKeyword = szNorFilter;
+                    m_LastSearchKeyword = szNorFilter;
                 }
 
                 return CityResult;
@@ -660,7 +660,7 @@ namespace BRARIBEX.WeatherService
         private bool m_AllCityIndexLoaded = false;
 
         private LinkedList<CityInfo> m_LastSearchResult = null;
-        private string m_LastSerachKeyword = null;
+        private string m_LastSearchKeyword = null;
 
         private WeatherDownloader m_WeatherDownloader = null;
         private bool m_bNeedToSaveUserCityList = false;
