@@ -52,7 +52,7 @@ namespace BRARIBEX.WeatherService
                 {
                     // An update dated after today's local date means the clock went backwards;
                     // nothing is shown rather than misaligned days.
-                    LogUtil.Reg("Invalid status: current time < update time", new object[0]);
+                    LogUtil.Reg("Invalid status: current time < update time");
                     return null;
                 }
 
@@ -261,7 +261,7 @@ namespace BRARIBEX.WeatherService
                     break;
                 case UpdateTask.UT_UPDATE_MYLOCATION_NAME:
                     LogUtil.Reg("   downloaded city name: {0}, downloaded location code: {1}",
-                        new object[] { cityWeather.City.CityName, cityWeather.City.LocationCode });
+                        cityWeather.City.CityName, cityWeather.City.LocationCode);
                     // Only a changed name is reported as an update; a new location code alone is
                     // stored but not flagged.
                     this.IsLocationNameUpdated = this.City.CityName != cityWeather.City.CityName;

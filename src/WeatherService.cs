@@ -346,11 +346,8 @@ namespace BRARIBEX.WeatherService
 
         string NormalizeFilter(string _szFilter)
         {
-            string szNorFilter;
             // remove surrounding spaces, then transform it to lower case
-            szNorFilter = _szFilter.Trim().ToLower();
-
-            return szNorFilter;
+            return _szFilter.Trim().ToLower();
         }
 
         /// <summary>
@@ -1269,7 +1266,7 @@ namespace BRARIBEX.WeatherService
                                     // Shift left by one day into a new array of 5. For a forecast
                                     // of 5 days, entries 1 to 4 move to 0 to 3 and slot 4 stays
                                     // null.
-                                    newForecasts = new DailyWeatherInfo[5];
+                                    newForecasts = new DailyWeatherInfo[CityWeather.MAX_FORECAST_COUNT];
                                     for (int i = 1; i < tokenCityWeather.RawForecasts.Length; i++)
                                     {
                                         newForecasts[i - 1] = tokenCityWeather.RawForecasts[i];
@@ -1280,7 +1277,7 @@ namespace BRARIBEX.WeatherService
                                 {
                                     // Shift left by two days. Entries 2 to 4 move to 0 to 2 and
                                     // slots 3 and 4 stay null.
-                                    newForecasts = new DailyWeatherInfo[5];
+                                    newForecasts = new DailyWeatherInfo[CityWeather.MAX_FORECAST_COUNT];
                                     for (int i = 2; i < tokenCityWeather.RawForecasts.Length; i++)
                                     {
                                         newForecasts[i - 2] = tokenCityWeather.RawForecasts[i];
@@ -1289,7 +1286,7 @@ namespace BRARIBEX.WeatherService
                                 }
                                 else if (passDays < 4.0 && tokenCityWeather.RawForecasts.Length > 3)
                                 {
-                                    newForecasts = new DailyWeatherInfo[5];
+                                    newForecasts = new DailyWeatherInfo[CityWeather.MAX_FORECAST_COUNT];
                                     for (int i = 3; i < tokenCityWeather.RawForecasts.Length; i++)
                                     {
                                         newForecasts[i - 3] = tokenCityWeather.RawForecasts[i];
@@ -1298,7 +1295,7 @@ namespace BRARIBEX.WeatherService
                                 }
                                 else if (passDays < 5.0 && tokenCityWeather.RawForecasts.Length > 4)
                                 {
-                                    newForecasts = new DailyWeatherInfo[5];
+                                    newForecasts = new DailyWeatherInfo[CityWeather.MAX_FORECAST_COUNT];
                                     for (int i = 4; i < tokenCityWeather.RawForecasts.Length; i++)
                                     {
                                         newForecasts[i - 4] = tokenCityWeather.RawForecasts[i];
@@ -1311,7 +1308,7 @@ namespace BRARIBEX.WeatherService
                                     // today, or it is too short. All days are dropped and a single
                                     // empty day is kept at index 0 to take the tile's values
                                     // below.
-                                    tokenCityWeather.RawForecasts = new DailyWeatherInfo[5];
+                                    tokenCityWeather.RawForecasts = new DailyWeatherInfo[CityWeather.MAX_FORECAST_COUNT];
                                     tokenCityWeather.RawForecasts[0] = new DailyWeatherInfo();
                                 }
                             }
@@ -1461,46 +1458,46 @@ namespace BRARIBEX.WeatherService
                     {
                         if (att.Name == "citycode")
                         {
-                            cityCode = att.Value.ToString();
+                            cityCode = att.Value;
                             info.CityCode = cityCode;
                         }
                         else if (att.Name == "city")
                         {
-                            info.CityName = att.Value.ToString();
+                            info.CityName = att.Value;
                         }
                         else if (att.Name == "city_search")
                         {
-                            info.CityNameSearch = att.Value.ToString();
+                            info.CityNameSearch = att.Value;
                         }
                         else if (att.Name == "city_search_eng")
                         {
-                            info.CityNameSearchEng = att.Value.ToString();
+                            info.CityNameSearchEng = att.Value;
                         }
                         else if (att.Name == "country")
                         {
-                            info.CountryName = att.Value.ToString();
+                            info.CountryName = att.Value;
                         }
                         else if (att.Name == "country_search")
                         {
-                            info.CountryNameSearch = att.Value.ToString();
+                            info.CountryNameSearch = att.Value;
                         }
                         else if (att.Name == "country_search_eng")
                         {
-                            info.CountryNameSearchEng = att.Value.ToString();
+                            info.CountryNameSearchEng = att.Value;
                         }
                         else if (att.Name == "state")
                         {
-                            info.StateName = att.Value.ToString();
+                            info.StateName = att.Value;
                         }
                         else if (att.Name == "state_search")
                         {
-                            info.StateNameSearch = att.Value.ToString();
+                            info.StateNameSearch = att.Value;
                         }
                         else if (att.Name == "msid")
                         {
                             // Convert.ToInt32 throws on a non-numeric msid, which abandons the
                             // whole load.
-                            info.TimezoneID = Convert.ToInt32(att.Value.ToString());
+                            info.TimezoneID = Convert.ToInt32(att.Value);
                         }
                     }
                     // A record without a citycode attribute gives a null key, which throws and
@@ -1647,12 +1644,12 @@ namespace BRARIBEX.WeatherService
                 {
                     XAttribute chAttribute = element.Attribute("char");
                     // Only the first character of the char attribute is used as the key.
-                    char ch = (char)chAttribute.Value.ToString()[0];
+                    char ch = chAttribute.Value[0];
                     LinkedList<CityInfo> list = new LinkedList<CityInfo>();
 
                     foreach (XElement cityCode in element.Elements())
                     {
-                        string code = cityCode.Value.ToString();
+                        string code = cityCode.Value;
                         CityInfo info = null;
                         if (m_AllCityDic.TryGetValue(code, out info))
                         {
